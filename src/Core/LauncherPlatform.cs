@@ -1,0 +1,10 @@
+namespace DraroVik.NoblesLauncher.Core
+{
+    public enum LauncherPlatform
+    {
+        Windows,
+        MacOS,
+        Linux,
+        Unsupported
+    }
+}
