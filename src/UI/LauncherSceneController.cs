@@ -508,9 +508,9 @@ namespace DraroVik.NoblesLauncher.UI
             }
             
             var sessionArguments = "";
-            // Only the Paid channel creates a session. Other channels launch with an empty
-            // argument string.
-            if (_config.GetChannel() == LauncherChannel.Paid)
+            // Only the Wix channel creates a session, through WixSessionService. Other channels
+            // launch with an empty argument string.
+            if (_config.GetChannel() == LauncherChannel.Wix)
             {
                 SetStatus("Creating secure game session...");
                 LauncherLogger.Info("Creating Nobles game session.");

@@ -1,0 +1,11 @@
+using System;
+
+namespace DraroVik.NoblesLauncher.Updating
+{
+    [Serializable]
+    public sealed class InstallState
+    {
+        public string installedVersion = "";
+        public string installPath = "";
+    }
+}
