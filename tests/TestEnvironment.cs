@@ -121,6 +121,13 @@ namespace DraroVik.NoblesLauncher.Tests
             return text != null ? text.text : Scene.Field<TMPro.TMP_InputField>(field).text;
         }
 
+        /// <summary>Runs frames until the panel is shown and its first button selected, as after a fade.</summary>
+        public void RunUntilShown(string panel)
+        {
+            RunUntil(() => Scene.ActivePanel == panel &&
+                           Scene.Field<UnityEngine.EventSystems.EventSystem>("eventSystem").currentSelectedGameObject != null);
+        }
+
         public void RunUntil(Func<bool> done)
         {
             Assert.True(EngineLoop.RunUntil(done, Scene.Frame, TimeSpan.FromSeconds(20)), "The scene did not get there in time.");
