@@ -27,14 +27,14 @@ namespace DraroVik.NoblesLauncher.Tests
             using (TestEnvironment environment = new TestEnvironment())
             using (SceneRun run = StartShippedSite(environment))
             {
-                Assert.Equal("Channel: wix | Updates: customZip", run.Text("channelText"));
+                Assert.Equal("Channel: wix | Updates: customZip", run.Scene.Text("channelText"));
                 Assert.Equal("wix", RuntimeConfig.Current.channel);
 
                 Sprite artwork = run.Scene.Field<Image>("gameImage").sprite;
                 Assert.Equal(16, artwork.texture.width);
                 Assert.Equal(9, artwork.texture.height);
 
-                Assert.Equal(ActivationRequired, run.Text("statusText"));
+                Assert.Equal(ActivationRequired, run.Scene.Text("statusText"));
             }
         }
 
@@ -45,16 +45,16 @@ namespace DraroVik.NoblesLauncher.Tests
             using (SceneRun run = StartShippedSite(environment))
             {
                 run.Scene.Execute("click activateLicenseButton");
-                Assert.Equal("Please enter your license key.", run.Text("activationStatusText"));
+                Assert.Equal("Please enter your license key.", run.Scene.Text("activationStatusText"));
 
                 run.Scene.Execute("type licenseKeyInput NOBLES-1234");
                 Assert.Equal("Clicked activateLicenseButton.", run.Scene.Execute("click activateLicenseButton"));
-                run.RunUntil(() => run.Text("activationStatusText") != "Activating Nobles..." &&
+                run.RunUntil(() => run.Scene.Text("activationStatusText") != "Activating Nobles..." &&
                                    run.Scene.Field<Button>("activateLicenseButton").interactable);
 
                 Assert.Equal(
                     "This licence server is a stand-in: it refuses every key, token and session.",
-                    run.Text("activationStatusText"));
+                    run.Scene.Text("activationStatusText"));
                 Assert.False(run.Scene.Field<Button>("primaryButton").interactable);
                 Assert.Equal("deactivateButton is not interactable.", run.Scene.Execute("click deactivateButton"));
                 Assert.False(File.Exists(Path.Combine(LauncherPaths.LauncherDataRoot, "activation_state.json")));
@@ -74,16 +74,16 @@ namespace DraroVik.NoblesLauncher.Tests
                 run.Scene.Execute("type installPathInput " + chosen);
                 run.Scene.Execute("click saveSettingsButton");
                 Assert.Equal(chosen, SavedInstallPath());
-                Assert.Equal("Settings saved.", run.Text("statusText"));
+                Assert.Equal("Settings saved.", run.Scene.Text("statusText"));
 
                 run.Scene.Execute("type installPathInput");
                 run.Scene.Execute("click saveSettingsButton");
                 Assert.Equal(LauncherPaths.DefaultInstallPath, SavedInstallPath());
-                Assert.Equal(LauncherPaths.DefaultInstallPath, run.Text("installPathInput"));
+                Assert.Equal(LauncherPaths.DefaultInstallPath, run.Scene.Text("installPathInput"));
 
                 run.Scene.Execute("click backFromSettingsButton");
                 run.RunUntilShown("activationPanel");
-                Assert.Equal(ActivationRequired, run.Text("statusText"));
+                Assert.Equal(ActivationRequired, run.Scene.Text("statusText"));
             }
         }
 
@@ -97,7 +97,7 @@ namespace DraroVik.NoblesLauncher.Tests
                 using (SceneRun run = new SceneRun())
                 {
                     run.RunUntilShown("activationPanel");
-                    Assert.StartsWith("Launcher startup failed: Launcher config download failed: ", run.Text("statusText"));
+                    Assert.StartsWith("Launcher startup failed: Launcher config download failed: ", run.Scene.Text("statusText"));
                 }
             }
         }

@@ -115,12 +115,6 @@ namespace DraroVik.NoblesLauncher.Tests
 
         public LauncherScene Scene { get; }
 
-        public string Text(string field)
-        {
-            TMPro.TMP_Text text = Scene.Field<TMPro.TMP_Text>(field);
-            return text != null ? text.text : Scene.Field<TMPro.TMP_InputField>(field).text;
-        }
-
         /// <summary>Runs frames until the panel is shown and its first button selected, as after a fade.</summary>
         public void RunUntilShown(string panel)
         {

@@ -84,6 +84,16 @@ namespace DraroVik.NoblesLauncher.Host
             return _fields.TryGetValue(name, out value) && value is T match ? match : default(T);
         }
 
+        /// <summary>The text of the named label or input field; null for other fields.</summary>
+        public string Text(string name)
+        {
+            object value;
+            _fields.TryGetValue(name, out value);
+            return value is TMP_Text label ? label.text
+                : value is TMP_InputField input ? input.text
+                : null;
+        }
+
         /// <summary>Awake, then Start, as Unity calls them when the scene loads.</summary>
         public void StartScene()
         {
@@ -107,22 +117,23 @@ namespace DraroVik.NoblesLauncher.Host
         public string Execute(string command)
         {
             string[] words = command.Trim().Split(' ', 3);
+            string name = words.Length > 1 ? words[1] : "";
 
             switch (words[0])
             {
                 case "click":
-                    return Click(words.Length > 1 ? words[1] : "");
+                    return Click(name);
 
                 case "type":
-                    TMP_InputField input = Field<TMP_InputField>(words.Length > 1 ? words[1] : "");
+                    TMP_InputField input = Field<TMP_InputField>(name);
 
                     if (input == null)
                     {
-                        return "No input field named '" + (words.Length > 1 ? words[1] : "") + "'.";
+                        return "No input field named '" + name + "'.";
                     }
 
                     input.text = words.Length > 2 ? words[2] : "";
-                    return "Typed into " + words[1] + ".";
+                    return "Typed into " + name + ".";
 
                 case "show":
                     return Show();
@@ -167,15 +178,13 @@ namespace DraroVik.NoblesLauncher.Host
         {
             StringBuilder shown = new StringBuilder("Active panel: " + ActivePanel);
 
-            foreach (KeyValuePair<string, object> field in _fields)
+            foreach (string name in _fields.Keys)
             {
-                string text = field.Value is TMP_Text label ? label.text
-                    : field.Value is TMP_InputField input ? input.text
-                    : null;
+                string text = Text(name);
 
                 if (text != null)
                 {
-                    shown.Append(Environment.NewLine + field.Key + ": " + text);
+                    shown.Append(Environment.NewLine + name + ": " + text);
                 }
             }
 
