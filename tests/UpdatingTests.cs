@@ -9,6 +9,7 @@ using DraroVik.NoblesLauncher.Config;
 using DraroVik.NoblesLauncher.Core;
 using DraroVik.NoblesLauncher.Launching;
 using DraroVik.NoblesLauncher.Updating;
+using UnityEngine;
 using Xunit;
 
 namespace DraroVik.NoblesLauncher.Tests
@@ -166,6 +167,11 @@ namespace DraroVik.NoblesLauncher.Tests
             Assert.Equal(executable, ExternalExecutableResolver.Resolve(new LauncherConfig { externalExecutablePath = executable }));
             Assert.Throws<FileNotFoundException>(
                 () => ExternalExecutableResolver.Resolve(new LauncherConfig { externalExecutablePath = executable + ".missing" }));
+
+            // With no path configured, the game app is looked for beside the launcher's .app bundle.
+            Application.dataPath = Path.Combine(_environment.Root, "Nobles Launcher.app", "Contents");
+            string sibling = Directory.CreateDirectory(Path.Combine(_environment.Root, "Nobles.app")).FullName;
+            Assert.Equal(sibling, ExternalExecutableResolver.Resolve(new LauncherConfig()));
         }
 
         private async Task<List<float>> InstallAsync(string version)

@@ -1,5 +1,6 @@
 using System.IO;
 using DraroVik.NoblesLauncher.Config;
+using DraroVik.NoblesLauncher.Core;
 using UnityEngine;
 
 namespace DraroVik.NoblesLauncher.Launching
@@ -57,7 +58,9 @@ namespace DraroVik.NoblesLauncher.Launching
 
         private static string GetLauncherRootFolder()
         {
-            return Directory.GetParent(Application.dataPath).FullName;
+            // On macOS dataPath is the launcher's .app/Contents, so its build folder is one level further up.
+            DirectoryInfo folder = Directory.GetParent(Application.dataPath);
+            return PlatformUtil.Current == LauncherPlatform.MacOS ? folder.Parent.FullName : folder.FullName;
         }
     }
 }

@@ -35,7 +35,7 @@ namespace DraroVik.NoblesLauncher.Launching
                 };
             }
 
-            Process.Start(startInfo);
+            Process.Start(startInfo)?.Dispose();
         }
     }
 }

@@ -97,6 +97,7 @@ namespace DraroVik.NoblesLauncher.UI
         private UpdateCheckResult _lastUpdateCheck;
         private bool _busy;
         private bool _activated = false;
+        private bool _crossFading;
 
         private void Awake()
         {
@@ -413,7 +414,7 @@ namespace DraroVik.NoblesLauncher.UI
             if (!_activated)
             {
                 SetStatus("Activation required before installing, updating, or playing.");
-                await FadeOutActivePanelToFadeInPanel(activationPanel, activationButton, ActivePanel.Activation);
+                await FadeOutActivePanelToFadeInPanel(activationPanel, activateLicenseButton, ActivePanel.Activation);
                 return;
             }
             
@@ -685,8 +686,8 @@ namespace DraroVik.NoblesLauncher.UI
         }
 
         /// <summary>
-        /// Used both by the Save button and before every install. It creates settings if none were
-        /// loaded, so a startup failure does not cause a null reference here.
+        /// Used both by the Save button and before every install. It creates settings and their store
+        /// if none were loaded, so a startup failure does not cause a null reference here.
         /// </summary>
         private async Task SaveSettingsAsync()
         {
@@ -703,6 +704,11 @@ namespace DraroVik.NoblesLauncher.UI
             if (string.IsNullOrEmpty(_settings.installPath))
             {
                 _settings.installPath = LauncherPaths.DefaultInstallPath;
+            }
+
+            if (_settingsStore == null)
+            {
+                _settingsStore = new LauncherSettingsStore();
             }
 
             await _settingsStore.SaveAsync(_settings);
@@ -845,8 +851,18 @@ namespace DraroVik.NoblesLauncher.UI
             // therefore shows nothing if no panel has been shown yet.
             if (IsActivePanelNone() == true) return;
             
+            // A cross-fade already running finishes first, so this one starts from the panel it shows.
+            await WaitUntil(() => !_crossFading);
+            _crossFading = true;
             GameObject outPanel = GetActiveGamePanel();
-            await FadeOutPanelToFadeInPanel(outPanel, inPanel, button, activePanel);
+            try
+            {
+                await FadeOutPanelToFadeInPanel(outPanel, inPanel, button, activePanel);
+            }
+            finally
+            {
+                _crossFading = false;
+            }
         }
         
         private GameObject GetActiveGamePanel()
