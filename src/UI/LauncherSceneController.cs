@@ -840,8 +840,8 @@ namespace DraroVik.NoblesLauncher.UI
             // stays true and navigation updates treat no panel as active.
             _activePanel = activePanel;
 
-            UPBN();
-            UOLADBN();
+            UpdatePrimaryButtonNavigationOnMainPanel();
+            UpdateOpenLogsAndDeactivateButtonNavigation();
         }
 
         private async Task FadeOutActivePanelToFadeInPanel(GameObject inPanel, Button button,
@@ -900,8 +900,8 @@ namespace DraroVik.NoblesLauncher.UI
             
             // Navigation is rebuilt after every panel change because its targets depend on both
             // the active panel and _activated.
-            UPBN();
-            UOLADBN();
+            UpdatePrimaryButtonNavigationOnMainPanel();
+            UpdateOpenLogsAndDeactivateButtonNavigation();
         }
 
         private void PanelSetAnimatorBoolFade(GameObject panel, bool Bool)
@@ -932,7 +932,7 @@ namespace DraroVik.NoblesLauncher.UI
             }
         }
 
-        public void UPBN()
+        public void UpdatePrimaryButtonNavigationOnMainPanel()
         {
             // Primary button navigation is only rewired while the main panel is showing.
             if (_activePanel != ActivePanel.Main) return;
@@ -950,11 +950,6 @@ namespace DraroVik.NoblesLauncher.UI
             {
                 UpdateButtonNavigation(primaryButton, openLogsFolderButton, settingsButton, null, null);
             }
-        }
-
-        public void UOLADBN()
-        {
-            UpdateOpenLogsAndDeactivateButtonNavigation();
         }
 
         public void UpdateOpenLogsAndDeactivateButtonNavigation()
