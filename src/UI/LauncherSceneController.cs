@@ -904,9 +904,9 @@ namespace DraroVik.NoblesLauncher.UI
             UpdateOpenLogsAndDeactivateButtonNavigation();
         }
 
-        private void PanelSetAnimatorBoolFade(GameObject panel, bool Bool)
+        private void PanelSetAnimatorBoolFade(GameObject panel, bool fade)
         {
-            panel.GetComponent<Animator>().SetBool("Fade", Bool);
+            panel.GetComponent<Animator>().SetBool("Fade", fade);
         }
         
         private static async Task WaitUntil(Func<bool> condition)
