@@ -1014,7 +1014,7 @@ namespace DraroVik.NoblesLauncher.UI
 
             var label = "Unavailable";
 
-            label = SetLabelString(action, label);
+            label = GetPrimaryActionLabel(action, label);
 
             if (primaryButton != null)
             {
@@ -1029,7 +1029,7 @@ namespace DraroVik.NoblesLauncher.UI
             }
         }
 
-        private string SetLabelString(PrimaryAction action, string label)
+        private string GetPrimaryActionLabel(PrimaryAction action, string label)
         {
             switch (action)
             {
